@@ -1,0 +1,11 @@
+/*
+ * Three landing places for a split; WhereDropped is the zero default.
+ */
+namespace Stacking.Core;
+
+public enum Landing
+{
+    WhereDropped,
+    ElsewhereInBag,
+    OnTheGround,
+}

@@ -1,0 +1,57 @@
+/*
+ * Runs a long sequence of steps in pieces, resuming one kept enumerator on each Advance call until
+ * it is exhausted.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace Stacking.Core;
+
+/// <summary>
+/// One schedule, so that a search over everything a dungeon can hold is shared by all its fights.
+/// </summary>
+/// <remarks>
+/// The loadout the engine keeps caps at twelve, which is nothing to search until a hundred fights each want to
+/// read it every second — and what makes it that is not the cap but the game paying one frame for all of them
+/// at once. <see cref="Advance"/> is given the same slice every caller would have had, and stops being asked
+/// the moment it is spent, so the work costs what one caller would have paid — and a run that survives a
+/// spike settles more, never better.
+/// </remarks>
+public sealed class SlicedJob
+{
+    private readonly IEnumerator<bool> _steps;
+
+    public SlicedJob(IEnumerable<bool> steps)
+    {
+        // The enumerator is taken once and kept, which is what lets each Advance resume where the
+        // last one stopped.
+        _steps = steps.GetEnumerator();
+    }
+
+    public bool IsDone { get; private set; }
+
+    /// <summary>
+    /// Runs until there is nothing left, or until <paramref name="isSliceSpent"/> says this caller is out of time.
+    /// </summary>
+    /// <returns>Whether it is now finished. Ask once more if it is not, and it carries on from there.</returns>
+    public bool Advance(Func<bool> isSliceSpent)
+    {
+        while (!IsDone)
+        {
+            // With steps true, true, false, true, the first Advance stops on the false and returns
+            // false; the next runs the last step, finds none left and returns true. isSliceSpent
+            // is consulted only after a step, so every unfinished call runs at least one.
+            if (!_steps.MoveNext())
+            {
+                IsDone = true;
+                break;
+            }
+
+            //A step that yields false is a stop, so the slice ends there rather than running on.
+            if (!_steps.Current || isSliceSpent())
+                break;
+        }
+
+        return IsDone;
+    }
+}
