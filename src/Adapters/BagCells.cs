@@ -31,9 +31,9 @@ internal static class BagCells
 
         var drawn = BackpackScreen.DrawnGrid(ownerId);
         // With no grid drawn the check is skipped, and the item manager's size is taken as it is.
-        if (drawn is { } g && (g.Width != layout.x || g.Height != layout.y))
+        if (drawn is { } g && (g.Cols != layout.x || g.Rows != layout.y))
         {
-            why = $"container {ownerId} is laid out {layout.x}x{layout.y} but drawn {g.Width}x{g.Height}";
+            why = $"container {ownerId} is laid out {layout.x}x{layout.y} but drawn {g.Cols}x{g.Rows}";
             return null;
         }
 

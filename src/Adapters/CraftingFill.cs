@@ -86,7 +86,7 @@ internal static class CraftingFill
         // whether a recipe shows as short of materials.
         if (Hooks.TryPatchScope(harmony, typeof(CraftingFill), "the crafting table's recipe list",
             () => HarmonyLib.AccessTools.Method(typeof(Reducer_Web_ToolTable), nameof(Reducer_Web_ToolTable.RefreshRecipeList)),
-            log, openPrefix: nameof(OpenRebuild), closePostfix: nameof(CloseRebuild)))
+            log, open: nameof(OpenRebuild), close: nameof(CloseRebuild)))
         {
             // The material check is patched only once the bracket took, because CountPooledUnits
             // depends on the states that OpenRebuild sets; if either patch fails, control falls

@@ -36,7 +36,7 @@ internal sealed class DropWatch(Action<string> log)
     public void Tick(float now)
     {
         var send = _schedule.Next(now);
-        if (send == DropScriptSend.NoScript)
+        if (send == DropScriptSend.Nothing)
             return;
         if (!TrySend(send == DropScriptSend.Script))
             _schedule.NotSent();

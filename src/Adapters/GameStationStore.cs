@@ -61,7 +61,7 @@ internal sealed class GameStationStore : IStationStore
                 : new ItemLookup.Found(new Placed(
                     OwnerId: item.OwnerId,
                     At: new Cell(item.BagPos.x, item.BagPos.y),
-                    Units: item.ItemCount));
+                    Count: item.ItemCount));
         }
         catch (Exception error)
         {
@@ -160,11 +160,11 @@ internal sealed class GameStationStore : IStationStore
         // The footprint to fit is the item's own size while it still exists, and otherwise the
         // size StackCopy holds.
         var size = _items.GetItemData(itemId)?.ItemSize ?? _stack.Size;
-        // The grid's full, drop-point and watching flags are all false here; the blocked cells
+        // Own-rules, station and one-unit flags are off for a free-cell search; the blocked cells
         // come from the bag's shape.
         return Splitting.NearestFreeCell(
             new BagGrid(bag.Columns, bag.Rows, placed,
-                isFull: false, isDropPoint: false, isWatchingItem: false,
+                HasOwnRules: false, IsStation: false, TakesOneUnit: false,
                 bag.Blocked),
             size.x, size.y, near);
     }

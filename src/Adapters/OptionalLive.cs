@@ -14,7 +14,7 @@ namespace Stacking.Adapters;
 /// </summary>
 internal static class OptionalLive
 {
-    public const string ToolkitGuid = "com.dev.survivallog.exiledtoolkit";
+    public const string ToolkitGuid = "com.dev.lorrinex.exiledtoolkit";
 
     /// <summary>
     /// The Toolkit versions this mod declares it works with.

@@ -7,6 +7,7 @@
  */
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
+using System.Runtime.InteropServices;
 
 namespace Stacking.Adapters;
 
@@ -55,6 +56,54 @@ internal sealed class RawDictionary
         }
 
         return new RawDictionary(dictionaryClass, entriesOffset, countOffset);
+    }
+
+    /// <summary>
+    /// Hands each entry in use of the dictionary at <paramref name="dictionary"/> to
+    /// <paramref name="take"/>, its key and its value; false when the object is not of the learned
+    /// class, its entries do not line up, or <paramref name="take"/> refuses one.
+    /// </summary>
+    public bool TryRead(IntPtr dictionary, Func<long, IntPtr, bool> take)
+    {
+        if (dictionary == IntPtr.Zero || IL2CPP.il2cpp_object_get_class(dictionary) != _class)
+        {
+            return false;
+        }
+
+        var entries = Marshal.ReadIntPtr(dictionary, _entriesOffset);
+        var count = Marshal.ReadInt32(dictionary, _countOffset);
+        // A dictionary never added to has no entries array yet.
+        if (entries == IntPtr.Zero)
+        {
+            return count == 0;
+        }
+
+        // The entries' class is checked in full once, then only compared.
+        var arrayClass = IL2CPP.il2cpp_object_get_class(entries);
+        if (arrayClass == IntPtr.Zero || arrayClass != _entriesClass && !IsEntryArray(arrayClass))
+        {
+            return false;
+        }
+
+        _entriesClass = arrayClass;
+        // An array's length follows its header and bounds, and its elements follow the length.
+        if (count < 0 || count > (long)Marshal.ReadIntPtr(entries, 3 * IntPtr.Size))
+        {
+            return false;
+        }
+
+        for (var i = 0; i < count; i++)
+        {
+            var entry = entries + 4 * IntPtr.Size + i * EntrySize;
+            // A removed entry's hash code is -1.
+            if (Marshal.ReadInt32(entry) >= 0 &&
+                !take(Marshal.ReadInt64(entry, KeyAt), Marshal.ReadIntPtr(entry, ValueAt)))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     /// <summary>Whether an array class holds entries laid out as this reader expects.</summary>

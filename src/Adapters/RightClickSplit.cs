@@ -325,11 +325,11 @@ internal static class RightClickSplit
             // is the item's bag position.
             var cell = new Cell(item.BagPos.x, item.BagPos.y);
             return SplitHooks.RunsOriginal(new SplitRequest(
-                SourceItemId: ((BaseEntity)item).InstanceId,
-                SourceOwnerId: item.OwnerId,
-                TargetOwnerId: item.OwnerId,
+                ItemId: ((BaseEntity)item).InstanceId,
+                SrcOwnerId: item.OwnerId,
+                DstOwnerId: item.OwnerId,
                 kind,
-                cell));
+                cell, null, IsRightClick: true));
         }
         catch (Exception ex)
         {

@@ -56,8 +56,8 @@ internal static class ShredderStacks
                 "a finished shred",
                 () => AccessTools.Method(typeof(Furniture), nameof(Furniture.SettleShred)),
                 log,
-                prefix: nameof(OpenSettle),
-                postfix: nameof(CloseSettle))
+                open: nameof(OpenSettle),
+                close: nameof(CloseSettle))
             && Hooks.TryPatch(
                 harmony,
                 typeof(ShredderStacks),

@@ -104,8 +104,8 @@ internal static class SplitHooks
                     typeof(GameCore.HotUpdate.ReduxUI.Reducer_Web_BackpackUI),
                     nameof(GameCore.HotUpdate.ReduxUI.Reducer_Web_BackpackUI.RA_DragItem)),
                 log,
-                prefix: nameof(RememberSplitDrop),
-                postfix: nameof(ForgetSplitDrop)))
+                open: nameof(RememberSplitDrop),
+                close: nameof(ForgetSplitDrop)))
             return false;
         // View drags only set a flag that SplitInsteadOfMove reads, so marking them is useless
         // when the move hook failed.
@@ -184,7 +184,7 @@ internal static class SplitHooks
             harmony, typeof(SplitHooks), "dragging an item in " + view,
             () => HarmonyLib.AccessTools.Method(reducer, method),
             log,
-            prefix: nameof(EnterViewDrag), postfix: nameof(LeaveViewDrag));
+            open: nameof(EnterViewDrag), close: nameof(LeaveViewDrag));
 
     /// <summary>
     /// Uses the shared helper with this class as the patch source and _log as its logger, so
@@ -402,7 +402,7 @@ internal static class SplitHooks
             var item = items?.GetItemData(request.ItemId);
             if (items is null || item is null) return true;
             // A SplitPlan.Vanilla result queues nothing and lets the original run.
-            if (SplitScene.Plan(items, item, request, log: _ => { }) is SplitPlan.Vanilla)
+            if (SplitScene.Plan(items, item, request, null, log: _ => { }) is SplitPlan.Vanilla)
                 return true;
             // Requests are queued only here, so every request TryTakeRequest returns is one whose
             // original drop was skipped.
@@ -430,7 +430,7 @@ internal static class SplitHooks
             var item = items?.GetItemData(request.ItemId);
             return items is null || item is null
                 ? null
-                : SplitScene.Plan(items, item, request, log: _ => { });
+                : SplitScene.Plan(items, item, request, null, log: _ => { });
         }
         catch (Exception ex) { Fail("planning a split", ex); return null; }
     }

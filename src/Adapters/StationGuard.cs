@@ -580,9 +580,9 @@ namespace Stacking.Adapters
                 return 0;
             }
 
-            // The count is always judged as though the stack could merge, and the instance weight
-            // counts only as zero or not.
-            return StationRule.UnitsToSendBack(item.ItemCount, CanMerge: true, item.InstanceWeight != 0);
+            // The item is newly stackable, as checked above, and the instance weight counts only
+            // as zero or not.
+            return StationRule.UnitsToSendBack(item.ItemCount, isNewlyStackable: true, item.InstanceWeight != 0);
         }
 
         private static Cell CellOf(Vector2Int bagPos)

@@ -1,8 +1,7 @@
 /*
  * Builds JavaScript snippets that drive a page-side picker object. The snippets open it with a
  * token, the limits and a label map, close it if it exists, or check a token. Quote makes JS
- * double-quoted literals and Number formats integers independent of culture. PickerStep is a
- * closed set of next actions.
+ * double-quoted literals and Number formats integers independent of culture.
  */
 using System.Linq;
 using System.Text;
@@ -54,20 +53,4 @@ public static class PickerCalls
     }
 
     private static string Number(int value) => value.ToString(CultureInfo.InvariantCulture);
-}
-
-/// The pure shape of the picker dialog's life - what to do next.
-public abstract record PickerStep
-{
-    /// <summary>
-    /// The private constructor leaves the nested records as the only possible steps.
-    /// </summary>
-    private PickerStep() { }
-
-    // Still loading, or typing.
-    public sealed record Wait : PickerStep;
-    // Still on screen, and still about this one.
-    public sealed record Check(int Token) : PickerStep;
-    // Agreed, or dismissed: forget it for good.
-    public sealed record GaveUp(PickerGiveUp Reason) : PickerStep;
 }

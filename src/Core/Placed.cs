@@ -3,7 +3,7 @@
  */
 namespace Stacking.Core;
 
-public readonly record struct Placed(long OwnerId, Cell At, int Count);
+public record struct Placed(long OwnerId, Cell At, int Count);
 
 public abstract record ItemLookup
 {

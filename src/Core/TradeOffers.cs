@@ -175,6 +175,9 @@ public static class TradeOffers {
         return null;
     }
 
+    /// <summary>Whether a stack is among the offered ones.</summary>
+    public static bool IsOffered(string? offeredJson, long stackId) => OfferedAt(offeredJson, stackId) is not null;
+
     private static bool IsSplit(SplitKind heldKeys) => heldKeys is SplitKind.Half
         or SplitKind.Choose
         or SplitKind.JoinBack;
