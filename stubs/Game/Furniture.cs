@@ -39,9 +39,10 @@ public class Furniture(long ownerId) : Il2CppSystem.Object
         var used = new HashSet<long>();
         foreach (var entry in matched)
             foreach (var need in entry.ParticipatedCounts)
-                foreach (var item in bench.Where(i => i.ItemConfigId == need.Key).Take(need.Value))
+                foreach (var item in bench.Where(i => i.ItemConfigId == need.Key && !used.Contains(i.InstanceId))
+                             .Take(need.Value).ToList())
                 {
-                    if (!used.Add(item.InstanceId)) continue;
+                    used.Add(item.InstanceId);
                     foreach (var back in items.ResolveConsumeReturnItems(item.ItemConfigId, OwnerId, false))
                         returns.Add(back);
                     items.RemoveItem(item.InstanceId);
