@@ -36,7 +36,6 @@ public class Config_Item : Il2CppSystem.Object
     public int UseTimes { get => _UseTimes_k__BackingField; set => _UseTimes_k__BackingField = value; }
     /// <summary>Shelf life in game hours; 0 or less never spoils.</summary>
     public int Life { get => _Life_k__BackingField; set => _Life_k__BackingField = value; }
-    public bool CantUse { get => _CantUse_k__BackingField; set => _CantUse_k__BackingField = value; }
 
     /// <summary>Weight of one unit.</summary>
     public int weight;
@@ -58,7 +57,6 @@ public class Config_CookingRecipe : Il2CppSystem.Object
     public int PerfectItemID { get => _PerfectItemID_k__BackingField; set => _PerfectItemID_k__BackingField = value; }
     public int GoodItemID { get => _GoodItemID_k__BackingField; set => _GoodItemID_k__BackingField = value; }
     public int NormalItemID { get => _NormalItemID_k__BackingField; set => _NormalItemID_k__BackingField = value; }
-    public int FailItemID { get => _FailItemID_k__BackingField; set => _FailItemID_k__BackingField = value; }
 
     /// <summary>Units needed by item config id.</summary>
     public Dictionary<int, int> Materials { get; set; } = new();

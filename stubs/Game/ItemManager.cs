@@ -30,7 +30,7 @@ public partial class ItemManager : Il2CppSystem.Object
 
     /// <summary>Host: declares an owner of a kind with a grid of width x height cells.</summary>
     public static BagOwner DeclareOwner(long id, OwnerKind kind, int width, int height, params long[] linked) =>
-        _owners[id] = new BagOwner(id, kind, width, height, linked);
+        _owners[id] = new BagOwner(kind, width, height, linked);
 
     public static long[] LinkedOwners(long ownerId) => _owners.TryGetValue(ownerId, out var o) ? o.Linked : [];
 

@@ -38,9 +38,6 @@ public class ItemData : BaseEntity
     public bool Polluted { get; set; }
     public bool IsMapPreset { get; set; }
     public bool NoPackage { get; set; }
-
-    public override string ToString() =>
-        $"#{InstanceId} item {ItemConfigId} x{ItemCount} at {BagPos.x},{BagPos.y} of {OwnerId}";
 }
 
 public enum OwnerKind
@@ -51,9 +48,8 @@ public enum OwnerKind
 }
 
 /// <summary>Something that holds items in a grid of cells.</summary>
-public class BagOwner(long id, OwnerKind kind, int width, int height, long[] linked)
+public class BagOwner(OwnerKind kind, int width, int height, long[] linked)
 {
-    public long Id { get; } = id;
     public OwnerKind Kind { get; } = kind;
     public int Width { get; } = width;
     public int Height { get; } = height;

@@ -9,9 +9,6 @@ public class BaseSingleton<T> : Il2CppSystem.Object where T : BaseSingleton<T>, 
     public static bool IsInstanceCreated => _instance != null;
 
     public static T Instance => _instance ??= new T();
-
-    /// <summary>Host and tests: forget the instance, so the next read makes a new one.</summary>
-    public static void DestroyInstance() => _instance = null;
 }
 
 /// <summary>The game's settings; only the display language here.</summary>

@@ -17,8 +17,6 @@ public class State_Web_BackpackUI : Il2CppSystem.Object
     public bool IsDualBag => OwnerId_B != 0;
     /// <summary>Host: whether the page holds its highlight key.</summary>
     public Il2CppSystem.Nullable<bool>? IsHighlightKeyHeld;
-    /// <summary>Whether the page last said the drop key is down.</summary>
-    public bool IsDropKeyDown;
 }
 
 /// <summary>The player opens the bag, or two bags side by side.</summary>
@@ -68,10 +66,8 @@ public class Ac_BackpackUI_DragItem : BaseAction
 /// <summary>The page says whether the drop key is down.</summary>
 public class Ac_BackpackUI_DropKey : BaseAction
 {
-    public bool IsDown;
-
     public static void SendAction(bool isDown) =>
-        ReduxUISystem.Instance.SendAction(new Ac_BackpackUI_DropKey { IsDown = isDown });
+        ReduxUISystem.Instance.SendAction(new Ac_BackpackUI_DropKey());
 
     internal override void Reduce(ReduxUISystem ui) =>
         ui.Run<WebUI_BackpackUI, State_Web_BackpackUI>(state => Reducer_Web_BackpackUI.RA_DropKey(state, this));
@@ -119,11 +115,7 @@ public static class Reducer_Web_BackpackUI
     public static State_Web_BackpackUI RA_Close(State_Web_BackpackUI state) => state;
 
     [MethodImpl(NoInlining)]
-    public static State_Web_BackpackUI RA_DropKey(State_Web_BackpackUI state, Ac_BackpackUI_DropKey ac)
-    {
-        state.IsDropKeyDown = ac.IsDown;
-        return state;
-    }
+    public static State_Web_BackpackUI RA_DropKey(State_Web_BackpackUI state, Ac_BackpackUI_DropKey ac) => state;
 
     [MethodImpl(NoInlining)]
     public static State_Web_BackpackUI RA_DropItem(State_Web_BackpackUI state, Ac_BackpackUI_DropItem ac)

@@ -10,7 +10,6 @@ namespace GameCore.HotUpdate.ReduxUI;
 /// <summary>A bench item as the cooking view copies it.</summary>
 public class Data_CookingItem : Il2CppSystem.Object
 {
-    public long ItemId;
     public Il2CppSystem.Nullable<int>? ConfigId, SubCategory, Count;
 }
 
@@ -39,14 +38,13 @@ public static class Reducer_Web_Cooking
         foreach (var item in ReduxUISystem.Items.GetItemDataList(state.StationOwnerId))
             state.WorkbenchItems.Add(new Data_CookingItem
             {
-                ItemId = item.InstanceId, ConfigId = new(item.ItemConfigId), Count = new(item.ItemCount),
+                ConfigId = new(item.ItemConfigId), Count = new(item.ItemCount),
                 SubCategory = new(configs.Get_Config_Item(item.ItemConfigId)?.SubCategory ?? 0),
             });
         return PreMatchRecipes(state);
     }
 
     /// <summary>A drag in the cooking view: the logic's cooking move.</summary>
-    [MethodImpl(NoInlining)]
     public static State_Web_Cooking RA_ItemMove(State_Web_Cooking state, Ac_View_ItemMove ac)
     {
         ReduxUISystem.Items.OnCookingDragMove(ac.ItemId, ac.FromOwnerId, ac.ToOwnerId, new(ac.X, ac.Y));

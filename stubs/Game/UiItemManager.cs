@@ -1,14 +1,10 @@
 // Stand-in for the game's assembly (web UI's call into the item logic): the bag screen's drop of a
 // whole stack onto the ground.
-using System.Runtime.CompilerServices;
-using static System.Runtime.CompilerServices.MethodImplOptions;
-
 namespace GameCore.HotUpdate.Battle.Logic;
 
 public partial class ItemManager
 {
     /// <summary>The stack leaves its bag and lies on the ground.</summary>
-    [MethodImpl(NoInlining)]
     public void OnDropItem(long itemId)
     {
         if (GetItemData(itemId) is not { OwnerId: not 0 } item) return;

@@ -115,16 +115,13 @@ public class Data_Item(ItemData item) : Il2CppSystem.Object
 
 public class WebUI_ItemDetailPopup;
 
-/// <summary>The item the details popup shows.</summary>
-public class State_Web_ItemDetailPopup : Il2CppSystem.Object
-{
-    public long ItemId;
-}
+/// <summary>The state of the item details popup.</summary>
+public class State_Web_ItemDetailPopup : Il2CppSystem.Object;
 
 /// <summary>A click on an item: opens its details popup.</summary>
 public static class Ac_ItemDetailPopup_OpenUI
 {
     [MethodImpl(NoInlining)]
     public static void SendAction(long itemId) =>
-        ReduxUISystem.Instance.OpenUI<WebUI_ItemDetailPopup>(new State_Web_ItemDetailPopup { ItemId = itemId });
+        ReduxUISystem.Instance.OpenUI<WebUI_ItemDetailPopup>(new State_Web_ItemDetailPopup());
 }

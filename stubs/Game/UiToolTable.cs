@@ -21,7 +21,6 @@ public class State_Web_ToolTable : State_Web_Station
     public Il2CppSystem.Nullable<long>? WorkbenchOwnerId => StationOwnerId == 0 ? null : new(StationOwnerId);
     /// <summary>Host: the recipes the table lists.</summary>
     public List<Data_ToolTableRecipe> Recipes = new();
-    public int SelectedRecipeId;
     /// <summary>Where each item the fill put on the bench came from.</summary>
     public readonly Dictionary<long, long> BenchOrigins = new();
 }
@@ -157,7 +156,6 @@ public static class Reducer_Web_ToolTable
             if (ReduxUISystem.Items.GetItemData(id) is { } item && item.OwnerId != bench &&
                 ReduxUISystem.Items.TryQuickMoveItem(id, item.OwnerId, bench, true, false))
                 RecordBenchOrigin(state, id, sourceOf[id]);
-        state.SelectedRecipeId = ac.RecipeId;
         return state;
     }
 

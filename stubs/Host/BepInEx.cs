@@ -17,10 +17,9 @@ namespace BepInEx
 
     /// <summary>A plug-in another one needs.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string DependencyGUID, string VersionRange) : Attribute
+    public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; } = DependencyGUID;
-        public string VersionRange { get; } = VersionRange;
+        public BepInDependency(string DependencyGUID, string VersionRange) { }
     }
 
     /// <summary>Where BepInEx keeps its files; the host sets the root.</summary>
@@ -30,12 +29,8 @@ namespace BepInEx
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
     }
 
-    /// <summary>A loaded plug-in: its attribute and its instance.</summary>
-    public sealed class PluginInfo(BepInPlugin metadata, object? instance)
-    {
-        public BepInPlugin Metadata { get; } = metadata;
-        public object? Instance { get; } = instance;
-    }
+    /// <summary>A loaded plug-in.</summary>
+    public sealed class PluginInfo;
 }
 
 namespace BepInEx.Unity.IL2CPP
@@ -74,7 +69,7 @@ namespace BepInEx.Unity.IL2CPP
         public T Load<T>() where T : BasePlugin, new()
         {
             var plugin = new T();
-            Plugins[BasePlugin.Metadata(typeof(T)).GUID] = new PluginInfo(BasePlugin.Metadata(typeof(T)), plugin);
+            Plugins[BasePlugin.Metadata(typeof(T)).GUID] = new PluginInfo();
             plugin.Load();
             return plugin;
         }

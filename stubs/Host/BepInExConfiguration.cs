@@ -28,9 +28,6 @@ public sealed class ConfigFile
 
     public string ConfigFilePath { get; }
 
-    /// <summary>The entries bound so far.</summary>
-    public IReadOnlyList<ConfigEntryBase> Entries => _entries;
-
     /// <summary>The bound entry under section and key.</summary>
     public ConfigEntryBase this[string section, string key] =>
         _entries.First(e => e.Definition.Section == section && e.Definition.Key == key);
@@ -69,22 +66,22 @@ public sealed class ConfigFile
 /// <summary>An entry's section and key.</summary>
 public sealed record ConfigDefinition(string Section, string Key);
 
-/// <summary>An entry's description, its acceptable values and tags.</summary>
-public sealed class ConfigDescription(string description, AcceptableValueBase? acceptableValues = null, params object[] tags)
+/// <summary>An entry's description (its acceptable values and tags are taken, not kept).</summary>
+public sealed class ConfigDescription
 {
-    public string Description { get; } = description;
-    public AcceptableValueBase? AcceptableValues { get; } = acceptableValues;
-    public object[] Tags { get; } = tags;
+    public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null, params object[] tags) =>
+        Description = description;
+
+    public string Description { get; }
 }
 
 /// <summary>Values an entry accepts.</summary>
 public abstract class AcceptableValueBase;
 
 /// <summary>A range of values.</summary>
-public sealed class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
+public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public T MinValue { get; } = minValue;
-    public T MaxValue { get; } = maxValue;
+    public AcceptableValueRange(T minValue, T maxValue) { }
 }
 
 /// <summary>An entry of any type.</summary>

@@ -14,14 +14,12 @@ public class List<T> : Object, Sys.IEnumerable<T>
     public List(Sys.IEnumerable<T> items) => _items.AddRange(items);
 
     public int Count => _items.Count;
-    public T this[int index] { get => _items[index]; set => _items[index] = value; }
+    public T this[int index] => _items[index];
     public void Add(T item) => _items.Add(item);
     public void Insert(int index, T item) => _items.Insert(index, item);
     public bool Remove(T item) => _items.Remove(item);
     public void RemoveAt(int index) => _items.RemoveAt(index);
     public bool Contains(T item) => _items.Contains(item);
-    public int IndexOf(T item) => _items.IndexOf(item);
-    public void Clear() => _items.Clear();
     public Sys.IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -41,10 +39,8 @@ public class Dictionary<TKey, TValue> : Object, Sys.IEnumerable<KeyValuePair<TKe
 
     public int Count => _items.Count;
     public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
-    public Sys.ICollection<TKey> Keys => _items.Keys;
     public Sys.ICollection<TValue> Values => _items.Values;
     public void Add(TKey key, TValue value) => _items.Add(key, value);
-    public bool Remove(TKey key) => _items.Remove(key);
     public bool ContainsKey(TKey key) => _items.ContainsKey(key);
     public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value!);
     public void Clear() => _items.Clear();
@@ -70,11 +66,8 @@ public class HashSet<T> : Object, Sys.IEnumerable<T>
 {
     private readonly Sys.HashSet<T> _items = new();
 
-    public int Count => _items.Count;
     public bool Add(T item) => _items.Add(item);
-    public bool Remove(T item) => _items.Remove(item);
     public bool Contains(T item) => _items.Contains(item);
-    public void Clear() => _items.Clear();
     public Sys.IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

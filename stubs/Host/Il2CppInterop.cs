@@ -26,12 +26,9 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] _items;
 
         public Il2CppStructArray(long size) => _items = new T[size];
-        public Il2CppStructArray(T[] items) => _items = items;
 
         public int Length => _items.Length;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
-
-        public static implicit operator Il2CppStructArray<T>(T[] items) => new(items);
     }
 }
 

@@ -19,8 +19,4 @@ public class Il2CppObjectBase
 
     /// <summary>This object as T, or null when it is not one.</summary>
     public T? TryCast<T>() where T : Il2CppObjectBase => this as T;
-
-    /// <summary>This object as T; throws when it is not one.</summary>
-    public T Cast<T>() where T : Il2CppObjectBase =>
-        this as T ?? throw new InvalidCastException($"{GetType()} is not {typeof(T)}");
 }

@@ -19,13 +19,9 @@ public sealed class Type : Object
 
     /// <summary>The .NET type this one names.</summary>
     public System.Type SystemType { get; }
-    public string Name => SystemType.Name;
-    public string? FullName => SystemType.FullName;
 
     /// <summary>The one Type for a .NET type.</summary>
     public static Type For(System.Type type) => All.GetOrAdd(type, t => new Type(t));
-
-    public override string ToString() => SystemType.ToString();
 }
 
 /// <summary>Il2CppSystem.Func: wraps a .NET Func; Target is the closure object behind it.</summary>
@@ -39,16 +35,11 @@ public sealed class Func<T, TResult> : Object
     public Object? Target => _f.Target as Object;
 
     public TResult Invoke(T arg) => _f(arg);
-
-    public static implicit operator Func<T, TResult>(System.Func<T, TResult> f) => new(f);
 }
 
 /// <summary>Il2CppSystem.Nullable (a wrapped struct, so a class here): a value that may be unset.</summary>
 public sealed class Nullable<T> : Object where T : struct
 {
-    public Nullable(T value) { Value = value; HasValue = true; }
-    public bool HasValue { get; }
+    public Nullable(T value) => Value = value;
     public T Value { get; }
-
-    public static implicit operator Nullable<T>(T value) => new(value);
 }

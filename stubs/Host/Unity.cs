@@ -70,7 +70,6 @@ public static class Input
 
     public static bool GetKey(KeyCode key) => Held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
-    public static bool GetMouseButton(int button) => HeldButtons.Contains(button);
     public static bool GetMouseButtonDown(int button) => PressedButtons.Contains(button);
 
     internal static void EndFrame()
@@ -83,9 +82,8 @@ public static class Input
 /// <summary>The keys src and the game read.</summary>
 public enum KeyCode
 {
-    None = 0,
     Escape = 27,
-    Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+    Alpha1 = 49,
     RightShift = 303,
     LeftShift = 304,
     RightControl = 305,
@@ -103,5 +101,4 @@ public struct Vector2Int : IEquatable<Vector2Int>
     public override int GetHashCode() => HashCode.Combine(x, y);
     public static bool operator ==(Vector2Int a, Vector2Int b) => a.Equals(b);
     public static bool operator !=(Vector2Int a, Vector2Int b) => !a.Equals(b);
-    public override string ToString() => $"({x}, {y})";
 }

@@ -8,7 +8,7 @@ namespace Vuplex.WebView
     /// <summary>The prefab that holds the web UI's web view.</summary>
     public class CanvasWebViewPrefab : UnityEngine.MonoBehaviour
     {
-        public BaseWebView? WebView { get; set; } = new();
+        public BaseWebView? WebView { get; } = new();
     }
 }
 
