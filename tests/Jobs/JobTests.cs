@@ -125,8 +125,7 @@ public sealed class JobTests
     public void J05_CookingCountsEveryUnitAndTheCookTakesThemOff()
     {
         New("3 12 4 0 0");
-        New("3 11 1 1 0");
-        New("3 11 1 2 0");
+        New("3 11 2 1 0");
         var beans = New("3 14 3 0 1");
         New("3 13 1 1 1");
         Run("view Cooking 3", "plan");
