@@ -124,15 +124,15 @@ public sealed class JobTests
     [Fact]
     public void J05_CookingCountsEveryUnitAndTheCookTakesThemOff()
     {
-        New("3 12 4 0 0");
+        // Beans are the only protein: each stew takes 2, the soup 1, and each bean leaves a can.
         New("3 11 2 1 0");
-        var beans = New("3 14 3 0 1");
+        var beans = New("3 14 5 0 1");
         New("3 13 1 1 1");
         Run("view Cooking 3", "plan");
         Assert.Equal([1, 1, 2], Screen<State_Web_Cooking, WebUI_Cooking>()!.MatchedRecipeIds.ToArray());
         Run("cook");
-        Assert.Equal(("", 2, "1 1", "1", "1"), (Counts(3, 12), Count(beans), Counts(3, 21), Counts(3, 22), Counts(3, 61)));
-        Assert.Equal("left behind: 1 of item 61", ItemManager.Notices[^1]);
+        Assert.Equal(("", 0, "1 1", "1", "5"), (Counts(3, 11), Count(beans), Counts(3, 21), Counts(3, 22), Counts(3, 61)));
+        Assert.Equal("left behind: " + string.Join(", ", Enumerable.Repeat("1 of item 61", 5)), ItemManager.Notices[^1]);
         // Off at the start: a stack counts as one, so one stew and 3 of the 4 meat stay.
         Assert.Contains("planned dishes (recipe ids): 1, 2", Restart.Value.Output);
         Assert.Matches(@"\n#\d+ meat x3 at 0,0 of 3", Restart.Value.Output);
@@ -184,10 +184,13 @@ public sealed class JobTests
         var planks = New("1 31 10 0 0");
         Run("open 1", "hold shift", "frames 1", $"drag {planks} 1 2 0", "frames 1");
         Assert.Equal("5 5", Counts(1, 31));
-        var full = New("1 31 30 0 1");
-        Run("release shift", "hold ctrl", "frames 1", $"onto {planks} {full}", "frames 1");
-        Assert.Equal("5 5 30", Counts(1, 31));
-        Assert.Equal("That stack is already full", Toasts.Shown[^1].Request.Text);
+        // Apples two hours apart: the game would merge them; Stacking refuses.
+        var stale = New("1 11 4 0 1");
+        Run("hours 2");
+        var fresh = New("1 11 4 1 1");
+        Run("release shift", "hold ctrl", "frames 1", $"onto {stale} {fresh}", "frames 1");
+        Assert.Equal("4 4", Counts(1, 11));
+        Assert.Equal("Those don't stack: freshness or condition differs", Toasts.Shown[^1].Request.Text);
     }
 
     [Fact]
@@ -207,6 +210,7 @@ public sealed class JobTests
         Assert.NotEqual(token, token = PickerToken());
         Run($"post slmod|stacking|shown|{token}", $"post slmod|stacking|cancel|{token}", "frames 1");
         Assert.Equal("3 7", Counts(1, 31));
+        Assert.Contains("goes to the world", Run("raycast 900 900"));
     }
 
     [Fact]
@@ -216,6 +220,9 @@ public sealed class JobTests
         Run("open 1", "hold shift", "frames 1", $"rclick {planks}", "frames 1");
         Assert.Equal("5 5", Counts(1, 31));
         Assert.Contains(Items.GetItemDataList(1), i => i.ItemCount == 5 && i.BagPos == new Vector2Int(1, 0));
+        // Two bags open: the game would transfer the stack; Stacking splits it in its own bag.
+        Run("open 1 5", "frames 1", $"rclick {planks}", "frames 1");
+        Assert.Equal(("2 3 5", ""), (Counts(1, 31), Counts(5, 31)));
     }
 
     [Fact]
@@ -241,6 +248,8 @@ public sealed class JobTests
         var target = New("1 31 4 1 0");
         Run("view ToolTable 4", "frames 1", "hold shift", $"post slmod|stacking|onto|{planks}|{target}", "frames 1");
         Assert.Equal((5, 9), (Count(planks), Count(target)));
+        // The post stands for drops.js, which must be in the page to make it.
+        Assert.Contains(ReduxUISystem.Instance.GetWebUILayer().canvasWebViewPrefab.WebView!.Scripts, s => s.Contains("post('onto|'"));
     }
 
     [Fact]
@@ -265,7 +274,7 @@ public sealed class JobTests
         Assert.Contains("split 5 of 10 (item 31) into a new stack at 2,0", Log());
         var (_, cut) = Restart.Value;
         Assert.InRange(cut.Length, 200 * 1024, 220 * 1024);
-        Assert.Matches(@"^\d{6} an old line", cut);
+        Assert.Matches(@"^02\d{4} an old line", cut);
         Assert.Contains("===== Stacking 0.8.1 started", cut);
     }
 
