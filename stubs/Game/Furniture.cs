@@ -61,6 +61,8 @@ public class Furniture(long ownerId) : Il2CppSystem.Object
     {
         var result = new Il2Cpp.List<MatchedRecipeEntry>();
         var configs = ConfigManager.Instance;
+        // Units a recipe before has already taken from a bench item, by item id.
+        var claimed = new Dictionary<long, int>();
         foreach (var id in recipeIds)
         {
             if (!configs._Config_CookingRecipe_Dict.TryGetValue(id, out var recipe)) continue;
@@ -71,7 +73,9 @@ public class Furniture(long ownerId) : Il2CppSystem.Object
                 foreach (var item in workbenchItems)
                 {
                     if (left <= 0 || configs.Get_Config_Item(item.ItemConfigId)?.SubCategory != tag) continue;
-                    var take = Math.Min(left, item.ItemCount);
+                    var take = Math.Min(left, item.ItemCount - claimed.GetValueOrDefault(item.InstanceId));
+                    if (take <= 0) continue;
+                    claimed[item.InstanceId] = claimed.GetValueOrDefault(item.InstanceId) + take;
                     counts[item.ItemConfigId] = counts.GetValueOrDefault(item.ItemConfigId) + take;
                     left -= take;
                 }
