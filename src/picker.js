@@ -38,7 +38,7 @@
     field.onchange = units;
     field.style.cssText = 'display:block;width:8em;margin:0 0 8px';
     box.appendChild(field);
-    button(words.half, function () { field.value = Math.floor(max / 2); units(); });
+    button(words.half, function () { field.value = suggested; units(); });
     button(words.max, function () { field.value = max; });
     button(words.cancel, function () { end('cancel|' + token); });
     button(words.split, function () { end('split|' + token + '|' + units()); });

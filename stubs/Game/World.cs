@@ -45,13 +45,6 @@ public class FoodPollutionManager : Il2CppSystem.Object
 
     public Il2CppSystem.Object? GetPollutedCells(long ownerId) => _cells.GetValueOrDefault(ownerId);
 
-    /// <summary>Host: mold grows on a cell of a bag.</summary>
-    public void Pollute(long ownerId, Vector2Int cell)
-    {
-        if (!_cells.TryGetValue(ownerId, out var set)) _cells[ownerId] = set = new();
-        set.Add(cell);
-    }
-
     internal bool IsPolluted(long ownerId, Vector2Int cell) =>
         _cells.TryGetValue(ownerId, out var set) && set.Contains(cell);
 }

@@ -1,4 +1,4 @@
-// One test per job of shared/JOBS.md: Stacking loaded once by the example host (as BepInEx would), each
+// One test per thing Stacking does for the player: Stacking loaded once by the example host (as BepInEx would), each
 // job run through the example's commands (the game entries the real game calls) and checked in state.
 using System.Diagnostics;
 using System.Text.RegularExpressions;

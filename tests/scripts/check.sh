@@ -31,7 +31,7 @@ var W = '{"title":"Split stack","hint":"How many: 1 to {0}","half":"Half","max":
     if (box().querySelector('input').value !== '4') expect('suggested', box().querySelector('input').value);
     run(null, 'window.__slstacking?window.__slstacking.check(7):0'); expect('check open', 'slmod|stacking|shown|7');
     run(null, 'window.__slstacking.check(6)'); expect('check other', 'slmod|stacking|gone|6');
-    click(0); click(3); expect('half, split', 'slmod|stacking|split|7|5');
+    box().querySelector('input').value = '9'; click(0); click(3); expect('half, split', 'slmod|stacking|split|7|4');
     run(null, 'window.__slstacking.check(7)'); expect('check after split', 'slmod|stacking|gone|7');
     run('picker', 'window.__slstacking.open(8,3,9,' + W + ')'); await frame(); expect('open 8', 'slmod|stacking|shown|8');
     box().querySelector('input').value = '-2'; click(3); expect('split below 1', 'slmod|stacking|split|8|1');
