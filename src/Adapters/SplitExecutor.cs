@@ -374,13 +374,13 @@ internal sealed class SplitExecutor
     /// </summary>
     private static void TakeBackAdd(ItemManager items, AddResult.Undo undo)
     {
-        // Each pair holds a stack that already existed and the amount the add put on it, and every
+        // Each pair holds a stack that already existed and its count from before the add, and every
         // stack is checked after its count is reset.
-        foreach ((long id, int added) in undo.Grown)
+        foreach ((long id, int countBefore) in undo.Grown)
         {
             ItemData nowLess = items.GetItemData(id) ?? throw new InvalidOperationException($"stack {id} the add topped up is gone");
-            StackCounts.Restore(items, nowLess, added);
-            StackCounts.Expect(nowLess, added);
+            StackCounts.Restore(items, nowLess, countBefore);
+            StackCounts.Expect(nowLess, countBefore);
         }
         foreach (long newStack in undo.NewStacks)
         {

@@ -593,18 +593,18 @@ namespace Stacking.Adapters
 
         private static void Fail(string what, System.Exception ex)
         {
-            _failures++;
+            var failures = System.Threading.Interlocked.Increment(ref _failures);
             // Failures 1 to 3 are logged in full. After that only every hundredth is logged: at
             // 100 the line reports 97 more, at 200 it reports 197 more, and the rest pass
             // silently.
-            if (_failures <= MaxLoggedFailures)
+            if (failures <= MaxLoggedFailures)
             {
                 _log($"{what} failed, the game's own move went ahead " +
-                     $"(logged {_failures} of {MaxLoggedFailures}): {ex}");
+                     $"(logged {failures} of {MaxLoggedFailures}): {ex}");
             }
-            else if (_failures % FailureCountEvery == 0)
+            else if (failures % FailureCountEvery == 0)
             {
-                _log($"{_failures - MaxLoggedFailures} more failures since the first " +
+                _log($"{failures - MaxLoggedFailures} more failures since the first " +
                      $"{MaxLoggedFailures}, the game's own move went ahead each time; the latest: {what}");
             }
         }
@@ -734,11 +734,12 @@ namespace Stacking.Adapters
 
             // The stack as it stood before the move.
             var handed = StackCopy.Of(item);
+            var units = item.ItemCount;
             // Replay is passed as a delegate, so the game's own move along the original path is
             // only run if StationMoves calls it.
             var report = StationMoves.TakeOne(new GameStationStore(items, handed, _log, oneUnitTarget),
                 move.ItemId, move.FromOwnerId, move.ToOwnerId, () => Replay(items, move));
-            Report(report, $"a stack of {item.ItemCount} (item {handed.ConfigId}) moved into " +
+            Report(report, $"a stack of {units} (item {handed.ConfigId}) moved into " +
                            $"station {move.ToOwnerId}");
             return report;
         }
