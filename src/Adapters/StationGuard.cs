@@ -664,9 +664,9 @@ namespace Stacking.Adapters
                 return null;
             }
 
-            // Skipped means the stack was gone before anything moved, so nothing is redrawn and
-            // the game's move runs.
-            if (report.Outcome == StationOutcome.Skipped)
+            // Skipped means the stack was gone before anything moved, and LeftToVanilla that the
+            // move is the game's own, so nothing is redrawn and the game's move runs.
+            if (report.Outcome is StationOutcome.Skipped or StationOutcome.LeftToVanilla)
             {
                 return null;
             }

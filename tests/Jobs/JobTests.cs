@@ -148,6 +148,7 @@ public sealed class JobTests
         Run($"quick {IdOf(1, 11, 5)} 3", "frames 1");
         Run($"moveone {IdOf(1, 11, 4)} 3");
         Assert.Equal(("1 1 1", "3 4"), (Counts(3, 11), Counts(1, 11)));
+        Assert.Contains("moved one: \n", Run($"moveone {New("1 11 1 5 3")} 3"));
     }
 
     [Fact]
