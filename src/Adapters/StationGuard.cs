@@ -249,8 +249,8 @@ namespace Stacking.Adapters
             // A click into a feeding container puts in one unit per click; any other quick
             // move is judged by the same rule as the other moves into a station.
             long? clickTarget = IsClickIntoFeeder(__instance, quick) ? toOwnerId : null;
-            // If TakeOneNow answers null, because the stack was gone or the move failed, true is
-            // returned and the game's own quick move runs.
+            // If TakeOneNow answers null, because the stack was gone, the move was left to the
+            // game or the move failed, true is returned and the game's own quick move runs.
             if (_mover != null &&
                 (clickTarget != null || IsOneUnit(__instance, quick))
                 && _mover.TakeOneNow(__instance, quick, clickTarget) is { } sent)
