@@ -157,12 +157,12 @@ public sealed class Plugin : BasePlugin
                      .Cast<GameCore.HotUpdate.ItemCategory>()
                      .Where(c => (int)c != 0))
         {
-            var category_ = StackCategories.For((int)category, category.ToString());
+            var setting = StackCategories.For((int)category, category.ToString());
             entries[(int)category] = Config.Bind(
                 "StackLimits",
                 category.ToString(),
-                category_.Default,
-                StackCategories.Describe(category_));
+                setting.Default,
+                StackCategories.Describe(setting));
         }
         return entries;
     }

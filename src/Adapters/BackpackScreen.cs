@@ -11,12 +11,12 @@ namespace Stacking.Adapters;
 ///   come from the screen's state rather than a second copy of its layout logic.
 /// </summary>
 internal static class BackpackScreen {
-    private static Il2CppSystem.Type? _screen;
+    private static Il2CppSystem.Type? _screenType;
 
     public static State_Web_BackpackUI? Open() {
         var screens = GameSingleton.Existing<ReduxUISystem>();
-        // The interop type lookup is done once and cached in _screen.
-        var type = _screen ??= Il2CppInterop.Runtime.Il2CppType.Of<WebUI_BackpackUI>();
+        // The interop type lookup is done once and cached in _screenType.
+        var type = _screenType ??= Il2CppInterop.Runtime.Il2CppType.Of<WebUI_BackpackUI>();
         if (screens is null || !screens.IsUIActive(type)) {
             return null;
         }
@@ -25,18 +25,18 @@ internal static class BackpackScreen {
     }
 
     public static (int Cols, int Rows)? DrawnGrid(long ownerId) {
-        var bag = Open();
-        if (bag is null) {
+        var screen = Open();
+        if (screen is null) {
             return null;
         }
         // Owner A is checked first; owner B is considered only when the screen is showing two
         // bags.
-        if (bag.OwnerId_A == ownerId) {
-            return (bag.BagCols_A, bag.BagRows_A);
+        if (screen.OwnerId_A == ownerId) {
+            return (screen.BagCols_A, screen.BagRows_A);
         }
 
-        return bag.IsDualBag && bag.OwnerId_B == ownerId
-            ? (bag.BagCols_B, bag.BagRows_B)
+        return screen.IsDualBag && screen.OwnerId_B == ownerId
+            ? (screen.BagCols_B, screen.BagRows_B)
             : null;
     }
 }

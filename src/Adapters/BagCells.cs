@@ -55,23 +55,23 @@ internal static class BagCells
         }
 
         var world = GameSingleton.Existing<BattleLogicWorld>();
-        if (world?._FoodPollutionManager is not { } food)
+        if (world?._FoodPollutionManager is not { } pollution)
         {
             why = $"the mold in container {ownerId} is unknown: the game's mold manager is missing";
             return null;
         }
 
-        var names = food.GetPollutedCells(ownerId);
+        var polluted = pollution.GetPollutedCells(ownerId);
         // A null set from the manager is read as a container with no mold.
-        if (names is null)
+        if (polluted is null)
         {
             return Array.Empty<Cell>();
         }
 
         // TryCast gives null when the returned object is not that Il2Cpp set type, which is then
         // reported as unreadable.
-        var named = names.TryCast<Il2CppSystem.Collections.Generic.HashSet<Vector2Int>>();
-        if (named is null)
+        var pollutedCells = polluted.TryCast<Il2CppSystem.Collections.Generic.HashSet<Vector2Int>>();
+        if (pollutedCells is null)
         {
             why = $"the mold in container {ownerId} is unknown: the game returned it in a form this version cannot read";
             return null;
@@ -85,7 +85,7 @@ internal static class BagCells
         {
             for (var x = 0; x < columns; x++)
             {
-                if (named.Contains(new Vector2Int(x, y)))
+                if (pollutedCells.Contains(new Vector2Int(x, y)))
                 {
                     moldy.Add(new Cell(x, y));
                 }

@@ -11,7 +11,7 @@ using Stacking.Core;
 
 namespace Stacking.Adapters;
 
-/// Cooking that uses every unit of a stack (<c>text/cooking.org</c>).
+/// Cooking that uses every unit of a stack.
 ///
 /// Hooks a finished cook first and then the recipe planner, and counts stacks only once
 /// both are in.

@@ -130,9 +130,9 @@ internal static partial class CookingPlan
     {
         var stacks = new List<BenchStack>();
         var bench = state.WorkbenchItems;
-        var config = GameSingleton.Existing<ConfigManager>();
+        var configs = GameSingleton.Existing<ConfigManager>();
         // A missing bench or config manager gives an empty list rather than a failure.
-        if (bench is null || config is null)
+        if (bench is null || configs is null)
         {
             return stacks;
         }
@@ -144,16 +144,16 @@ internal static partial class CookingPlan
             var benchItem = bench[i];
             // A config id of 0 is treated as no item, and no config lookup is made for it.
             var configId = benchItem?.ConfigId?.Value ?? 0;
-            var item = configId == 0 ? null : config.Get_Config_Item(configId);
-            if (benchItem is null || item is null)
+            var itemConfig = configId == 0 ? null : configs.Get_Config_Item(configId);
+            if (benchItem is null || itemConfig is null)
             {
                 continue;
             }
 
             // A bench copy with no sub-category falls back to the config's, and one with no count
             // counts as 1.
-            stacks.Add(new BenchStack(configId, benchItem.SubCategory?.Value ?? item.SubCategory,
-                benchItem.Count?.Value ?? 1, Cooking.UseOf(item)));
+            stacks.Add(new BenchStack(configId, benchItem.SubCategory?.Value ?? itemConfig.SubCategory,
+                benchItem.Count?.Value ?? 1, Cooking.UseOf(itemConfig)));
         }
 
         return stacks;

@@ -16,7 +16,7 @@ using UnityEngine;
 
 namespace Stacking.Adapters;
 
-/// Using a finished cook's recipes up (<c>text/cooking.org:Settle</c>).
+/// Using a finished cook's recipes up.
 ///
 /// A finished cook opens a settle for its frame. The recipes it matched give a ledger of
 /// the units each one used. When the game removes a used item, the extra units the ledger

@@ -57,7 +57,7 @@ internal static class CraftingFill
     /// </summary>
     private static bool _isRebuildingList;
     private static GameCore.HotUpdate.ReduxUI.State_Web_ToolTable? _listState;
-    private static GameCore.HotUpdate.ReduxUI.State_Data_Item? _listItems;
+    private static GameCore.HotUpdate.ReduxUI.State_Data_Item? _listItemState;
 
     /// <summary>What the background warm-up compiles: these types and their nested types.</summary>
     private static readonly Type[] Warmed =
@@ -157,7 +157,7 @@ internal static class CraftingFill
         if (__result || !_isRebuildingList)
             return;
         var state = _listState;
-        var itemState = _listItems;
+        var itemState = _listItemState;
         if (state is null || itemState is null || materialNeeded is null)
             return;
         try
@@ -187,7 +187,7 @@ internal static class CraftingFill
     {
         _isRebuildingList = true;
         _listState = state;
-        _listItems = itemState;
+        _listItemState = itemState;
         // Settled here rather than left over from an earlier list.
         Shelves.Forget();
     }
@@ -198,7 +198,7 @@ internal static class CraftingFill
         // game state stays referenced.
         _isRebuildingList = false;
         _listState = null;
-        _listItems = null;
+        _listItemState = null;
         Shelves.Forget();
     }
 
@@ -214,18 +214,18 @@ internal static class CraftingFill
         // Start comes before any early return, so empty shelves still count as built for this pair
         // and later recipes in the same list do not read again.
         Shelves.Start(state.Pointer, itemState.Pointer);
-        bool haveOwnerHeld = false;
+        bool countsUnits = false;
         long bench = 0;
         // Units count only when some config is newly stackable, the live items exist, the table
         // has a bench and that bench is a station; otherwise the shelves stay as started.
         if (StackGuard.NewlyStackable.Count > 0 &&
-            Live() is { } cutItems && BenchOf(state) is { } benchId &&
-            Stations.IsStation(cutItems, benchId))
+            Live() is { } liveItems && BenchOf(state) is { } benchId &&
+            Stations.IsStation(liveItems, benchId))
         {
             bench = benchId;
-            haveOwnerHeld = true;
+            countsUnits = true;
         }
-        if (!haveOwnerHeld)
+        if (!countsUnits)
             return Shelves;
         var cache = itemState._OwnerCache_k__BackingField;
         if (cache is null)
@@ -233,25 +233,25 @@ internal static class CraftingFill
         var linkedOwners = Managed(Reducer_Web_ToolTable.GetAllLinkedOwnerIds(state));
         // Decides once whether ReadHeld may use the raw read, and reuses that answer for every
         // owner.
-        bool isRaw = Raw.TryOpen(cache);
+        bool canReadRaw = Raw.TryOpen(cache);
         // Cleared on each build so each owner is read once per build; the bench comes first, so a
         // bench listed again among the linked owners is skipped.
         OwnersRead.Clear();
-        Shelve(cache, isRaw, bench, bench);      // the bench itself
+        Shelve(cache, canReadRaw, bench, bench);      // the bench itself
         foreach (var owner in linkedOwners)
-            Shelve(cache, isRaw, owner, bench);
+            Shelve(cache, canReadRaw, owner, bench);
         return Shelves;
     }
 
     private static void Shelve(Il2CppSystem.Collections.Generic.Dictionary<long,
-        Il2CppSystem.Collections.Generic.Dictionary<long, Data_Item>> cache, bool isRaw,
+        Il2CppSystem.Collections.Generic.Dictionary<long, Data_Item>> cache, bool canReadRaw,
         long owner, long bench)
     {
         // Owner 0 stands for no owner, as it does in BenchOf.
         if (owner == 0 || !OwnersRead.Add(owner))
             return;
         var newlyStackable = StackGuard.NewlyStackable;
-        foreach (var item in ReadHeld(cache, isRaw, owner))
+        foreach (var item in ReadHeld(cache, canReadRaw, owner))
         {
             // An entry whose own owner id differs from the owner being read is not counted for
             // that owner.
@@ -268,12 +268,12 @@ internal static class CraftingFill
 
     /// <summary>The items one owner holds, whichever way they are stored.</summary>
     private static List<RawItems.Item> ReadHeld(Il2CppSystem.Collections.Generic.Dictionary<long,
-        Il2CppSystem.Collections.Generic.Dictionary<long, Data_Item>> cache, bool isRaw, long owner)
+        Il2CppSystem.Collections.Generic.Dictionary<long, Data_Item>> cache, bool canReadRaw, long owner)
     {
         HeldRead.Clear();
         // The raw read is tried first; if it fails, the list is cleared again so partial raw
         // results never mix with the cache read.
-        if (owner == 0 || isRaw && Raw.TryAddHeld(owner, HeldRead))
+        if (owner == 0 || canReadRaw && Raw.TryAddHeld(owner, HeldRead))
             return HeldRead;
         HeldRead.Clear();
         // An owner missing from the cache, or mapped to null, yields an empty list.
@@ -495,13 +495,13 @@ internal static class CraftingFill
         // Read once, because every candidate depends on the same bench.
         bool isStation = Stations.IsStation(items, bench);
         var read = new HashSet<long>();
-        bool isRaw = Raw.TryOpen(cache);
+        bool canReadRaw = Raw.TryOpen(cache);
         foreach (var owner in owners)
         {
             if (!read.Add(owner))
                 continue;                        // an owner listed twice is read once
             var options = new List<PickCandidate>();
-            foreach (var item in ReadHeld(cache, isRaw, owner))
+            foreach (var item in ReadHeld(cache, canReadRaw, owner))
             {
                 // Only the stacks the recipe needs that this owner holds.
                 if (!needs.ContainsKey(item.ConfigId) || item.OwnerId != owner)

@@ -325,7 +325,7 @@ internal static class RightClickSplit
             // is the item's bag position.
             var cell = new Cell(item.BagPos.x, item.BagPos.y);
             return SplitHooks.RunsOriginal(new SplitRequest(
-                ItemId: ((BaseEntity)item).InstanceId,
+                ItemId: item.InstanceId,
                 SrcOwnerId: item.OwnerId,
                 DstOwnerId: item.OwnerId,
                 kind,

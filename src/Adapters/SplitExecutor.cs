@@ -134,16 +134,16 @@ internal sealed class SplitExecutor
             return false;
         }
         // The phrase for a move the player may not make; null where the move is allowed.
-        Phrase? name = ItemManager.IsNeighborBasketForbidden(target, configId)
+        Phrase? refusal = ItemManager.IsNeighborBasketForbidden(target, configId)
             ? Texts.NotForThisBasket
             : VehicleConfig.IsBoxOwner(target)
                 ? Texts.TakeOutOnly
                 : (Phrase?)null;
-        if (name is { } allowed)
+        if (refusal is { } phrase)
         {
-            _picker.Toast(allowed, ToastKind.Info);
+            _picker.Toast(phrase, ToastKind.Info);
         }
-        return name == null;
+        return refusal == null;
     }
 
     /// <summary>Moves some units into a stack of their own at an empty spot.</summary>
@@ -378,9 +378,9 @@ internal sealed class SplitExecutor
         // stack is checked after its count is reset.
         foreach ((long id, int countBefore) in undo.Grown)
         {
-            ItemData nowLess = items.GetItemData(id) ?? throw new InvalidOperationException($"stack {id} the add topped up is gone");
-            StackCounts.Restore(items, nowLess, countBefore);
-            StackCounts.Expect(nowLess, countBefore);
+            ItemData grown = items.GetItemData(id) ?? throw new InvalidOperationException($"stack {id} the add topped up is gone");
+            StackCounts.Restore(items, grown, countBefore);
+            StackCounts.Expect(grown, countBefore);
         }
         foreach (long newStack in undo.NewStacks)
         {

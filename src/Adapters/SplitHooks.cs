@@ -80,13 +80,13 @@ internal static class SplitHooks
         _log = log;
         // Prefix on the bag's move message. Its result also decides whether view drags are marked,
         // since those splits run through this same prefix.
-        bool bagMoveCanPatch = TryPatch(
+        bool isBagMovePatched = TryPatch(
             harmony, "moving an item in a bag",
             () => HarmonyLib.AccessTools.Method(
                 typeof(GameCore.HotUpdate.ReduxUI.Ac_Item_ChangePos),
                 nameof(GameCore.HotUpdate.ReduxUI.Ac_Item_ChangePos.SendAction)),
             prefix: nameof(SplitInsteadOfMove));
-        bool bagDropCanPatch = TryPatch(
+        bool isBagDropPatched = TryPatch(
             harmony, "dropping an item on another",
             () => HarmonyLib.AccessTools.Method(
                 typeof(GameCore.HotUpdate.Battle.Logic.ItemManager),
@@ -94,7 +94,7 @@ internal static class SplitHooks
             prefix: nameof(SplitInsteadOfDrop));
         // With neither the move hook nor the drop hook, nothing could ever take a remembered drop,
         // so the whole feature is off.
-        if (!bagMoveCanPatch && !bagDropCanPatch) return false;
+        if (!isBagMovePatched && !isBagDropPatched) return false;
         // The drag's prefix remembers and its postfix forgets, so a move or drop hook can take a
         // request only while the drag's reducer is running. Without this pair, no bag drag can
         // split.
@@ -109,11 +109,11 @@ internal static class SplitHooks
             return false;
         // View drags only set a flag that SplitInsteadOfMove reads, so marking them is useless
         // when the move hook failed.
-        CatchViewDrags(harmony, log, catchMoves: bagMoveCanPatch);
-        if (!bagMoveCanPatch)
+        CatchViewDrags(harmony, log, catchMoves: isBagMovePatched);
+        if (!isBagMovePatched)
             log("a split stack cannot go to a free spot this session: " +
                 "a drag held Shift or Ctrl moves the whole stack there");
-        if (!bagDropCanPatch)
+        if (!isBagDropPatched)
             log("a split stack cannot top up another this session: " +
                 "a drag held Shift or Ctrl onto a stack does what the game does");
 
@@ -377,14 +377,14 @@ internal static class SplitHooks
         var pending = _pending;
         // A stale or non-matching request is not cleared here; it stays until the drag's postfix
         // or the next drag wipes it.
-        if (pending is not { } item ||
-            Clock.ElapsedMilliseconds - item.RememberedAt > PendingExpiryMs ||
-            !isThisDrop(item.Request))
+        if (pending is not { } remembered ||
+            Clock.ElapsedMilliseconds - remembered.RememberedAt > PendingExpiryMs ||
+            !isThisDrop(remembered.Request))
             return null;
         // Taking it clears it, so one drag splits at most once even if both the move hook and the
         // drop hook fire.
         _pending = null;
-        return item.Request;
+        return remembered.Request;
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ internal sealed class SplitPicker
     /// </summary>
     private bool? _wasKeyboardEnabled;
     private bool _hasReportedRunFailure;
-    private (string key, float loggedAt)? _lastLoggedToast;
+    private (string text, float loggedAt)? _lastLoggedToast;
 
     public SplitPicker(Action<string> log) => _log = log;
 
@@ -50,10 +50,10 @@ internal sealed class SplitPicker
         // Closing first runs Disengage for any open picker, so its hooks and keyboard are released
         // before a new session starts.
         Close();
-        int after = _session.Ask(request, now);
-        // The script is sent with this first call only. The value from the session's Ask goes to
+        int token = _session.Ask(request, now);
+        // The script is sent with this first call only. The token from the session's Ask goes to
         // the page along with the range, the suggestion and the language.
-        if (!Run(PickerCalls.Open(after, max, suggested, GameLanguage.IsChinese()), load: true))
+        if (!Run(PickerCalls.Open(token, max, suggested, GameLanguage.IsChinese()), load: true))
         {
             // Opening failed before Shown, so the keyboard was never claimed and only the session
             // needs closing.
@@ -161,8 +161,8 @@ internal sealed class SplitPicker
     public void Toast(Phrase words, ToastKind kind = default)
     {
         bool chinese = GameLanguage.IsChinese();
-        string key = words.Pick(chinese);
-        var id = Toasts.Show(new ToastRequest(Texts.Source.Pick(chinese), key) { Kind = kind });
+        string text = words.Pick(chinese);
+        var id = Toasts.Show(new ToastRequest(Texts.Source.Pick(chinese), text) { Kind = kind });
         if (!id.IsNone)
             return;
         // Unscaled time, so a paused or slowed game does not stretch the silence.
@@ -171,9 +171,9 @@ internal sealed class SplitPicker
         // and 13 s the second is silent; at 16 s it is logged again, because the silent one did
         // not move the stamp.
         if (_lastLoggedToast is { } last &&
-            last.key == key && now - last.loggedAt < RepeatedToastLogSeconds) return;
-        _lastLoggedToast = (key, now);
-        _log("could not show this message in the game: " + key);
+            last.text == text && now - last.loggedAt < RepeatedToastLogSeconds) return;
+        _lastLoggedToast = (text, now);
+        _log("could not show this message in the game: " + text);
     }
 
     // Each way of giving up spells out its effect: nothing moved.

@@ -61,7 +61,7 @@ internal static class SplitScene
                 new Cell(source.BagPos.x, source.BagPos.y), null);
             // If BagCells cannot give this bag's real shape, the split is refused rather than
             // handed to the game, and the reason goes only to the log.
-            if (BagCells.Read(items, request.DstOwnerId, source.ItemConfigId, out var reason) is not { } planned)
+            if (BagCells.Read(items, request.DstOwnerId, source.ItemConfigId, out var reason) is not { } bag)
             {
                 log("a right-click split was refused: " + reason);
                 return new SplitPlan.Refused(Refusal.Unreadable);
@@ -71,9 +71,9 @@ internal static class SplitScene
             // stacks, merging and station flags stay as Grid found them.
             var grid = Grid(items, source, request) with
             {
-                Columns = planned.Columns,
-                Rows = planned.Rows,
-                Blocked = planned.Blocked,
+                Columns = bag.Columns,
+                Rows = bag.Rows,
+                Blocked = bag.Blocked,
             };
             // A right-click plan is made without the stack limit or the weight allowance that a
             // drag plan receives.
@@ -107,7 +107,7 @@ internal static class SplitScene
         var neverSpoils = StackGuard.NeverSpoils.Contains(source.ItemConfigId);
         var now = StackGuard.NowHours();
 
-        var items_ = new List<GridItem>();
+        var gridItems = new List<GridItem>();
         // A null list gives an empty grid rather than an error, and null entries are skipped.
         for (var i = 0; list != null && i < list.Count; i++)
         {
@@ -119,7 +119,7 @@ internal static class SplitScene
                 newlyStackable, neverSpoils, now);
             var at = item.BagPos;
             var footprint = new Footprint(at.x, at.y, item.ItemSize.x, item.ItemSize.y);
-            items_.Add(new GridItem(item.InstanceId, footprint, item.ItemCount, match));
+            gridItems.Add(new GridItem(item.InstanceId, footprint, item.ItemCount, match));
         }
 
         // The bags merge when the source has rules of its own and is neither a vehicle box nor a
@@ -136,7 +136,7 @@ internal static class SplitScene
         var oneUnit = StationGuard.IsInstalled &&
             StationRule.Entry(isStation, request.SrcOwnerId == request.DstOwnerId, source.ItemCount,
                 newlyStackable, source.InstanceWeight != 0) == StationEntry.OneUnit;
-        return new BagGrid(size.x, size.y, items_, merges, isStation, oneUnit, null);
+        return new BagGrid(size.x, size.y, gridItems, merges, isStation, oneUnit, null);
     }
 
     /// <summary>

@@ -258,7 +258,7 @@ internal static class StackGuard
     internal static Freshness Read(ItemData item) =>
         new(item.StartTime, item.TimeLeft, item.TimeLeftFrac, item.TimeScale, item.UseTimes, item.MaxUseTimes);
 
-    private static string Describe(Freshness? item) => item is { } f
+    private static string Describe(Freshness? freshness) => freshness is { } f
         ? $"expires {f.ExpiresAt:0.0}h x{f.TimeScale:0.##}, uses {f.UseTimes}/{f.MaxUseTimes}"
         : "unknown";
 

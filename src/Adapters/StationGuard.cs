@@ -83,7 +83,7 @@ namespace Stacking.Adapters
 
             // Every entry in the initializer is evaluated, so each patch is attempted even after
             // an earlier one fails, and each result is kept for the checks below.
-            var isHooked = new[]
+            var hooked = new[]
             {
                 TryPatch(harmony, "moving an item", "OnMoveItem",
                     prefix: nameof(OneUnitOnMove)),
@@ -112,7 +112,7 @@ namespace Stacking.Adapters
             };
 
             // If no patch was applied, IsInstalled stays false and no move is guarded.
-            if (!isHooked.Any(isHooked => isHooked))
+            if (!hooked.Any(isHooked => isHooked))
             {
                 log("stacks can go into cooking and crafting stations whole this session: " +
                     "no move into one could be caught");
@@ -121,7 +121,7 @@ namespace Stacking.Adapters
 
             // If only some patches were applied, the guard is still installed, but the moves that
             // were not caught put whole stacks in.
-            if (isHooked.All(isHooked => isHooked))
+            if (hooked.All(isHooked => isHooked))
             {
                 log("a stack moved into a cooking or crafting station puts in one unit, " +
                     "and a station never holds a stack");
@@ -218,14 +218,14 @@ namespace Stacking.Adapters
             // Harmony binds these parameters to the original's by name. Returning false skips the
             // game's move once one unit has been queued, and returning true lets the game's move
             // run unchanged.
-            return !TookOneUnit(__instance, new StationWork.TakeOne(itemId, fromOwnerId, toOwnerId,
+            return !QueuedOneUnit(__instance, new StationWork.TakeOne(itemId, fromOwnerId, toOwnerId,
                 StationPath.Move, CellOf(bagPos), IsSilent: false, AvoidsMold: false));
         }
 
         private static bool OneUnitOnCookingDrag(ItemManager __instance, long itemId, long fromOwnerId,
             long toOwnerId, Vector2Int bagPos)
         {
-            return !TookOneUnit(__instance, new StationWork.TakeOne(itemId, fromOwnerId, toOwnerId,
+            return !QueuedOneUnit(__instance, new StationWork.TakeOne(itemId, fromOwnerId, toOwnerId,
                 StationPath.CookingDrag, CellOf(bagPos), IsSilent: false, AvoidsMold: false));
         }
 
@@ -234,7 +234,7 @@ namespace Stacking.Adapters
         {
             // A cooking quick move has no target cell, so the default cell is stored, and Replay
             // turns it into a zero position.
-            return !TookOneUnit(__instance, new StationWork.TakeOne(itemId, fromOwnerId, toOwnerId,
+            return !QueuedOneUnit(__instance, new StationWork.TakeOne(itemId, fromOwnerId, toOwnerId,
                 StationPath.CookingQuick, default(Cell), IsSilent: false, AvoidsMold: false));
         }
 
@@ -370,7 +370,7 @@ namespace Stacking.Adapters
             {
                 // A remembered stack counts only if its instance is now owned by the target
                 // station; stacks the game left behind or put elsewhere are dropped.
-                var stacked = __state
+                var inStation = __state
                     .Where(stack =>
                     {
                         var item = __instance.GetItemData(stack.Key);
@@ -378,11 +378,11 @@ namespace Stacking.Adapters
                     })
                     .Select(stack => (stack.Key, stack.Value))
                     .ToList();
-                if (stacked.Count > 0)
+                if (inStation.Count > 0)
                 {
                     // All the stacks from one bag move go into a single SendBack, so StationMover
                     // redraws the pair of containers once for them.
-                    Work.Enqueue(new StationWork.SendBack(fromOwnerId, toOwnerId, stacked));
+                    Work.Enqueue(new StationWork.SendBack(fromOwnerId, toOwnerId, inStation));
                 }
             }
             catch (System.Exception ex)
@@ -491,7 +491,7 @@ namespace Stacking.Adapters
         /// Queues one unit of the stack to go where the move sends it, and lets the move be
         /// skipped, when the move would put a whole stack into a station.
         /// </summary>
-        private static bool TookOneUnit(ItemManager items, StationWork.TakeOne move)
+        private static bool QueuedOneUnit(ItemManager items, StationWork.TakeOne move)
         {
             // Nothing is queued when the rule says the move may go ahead, so the prefix returns
             // true and the game moves the item itself.

@@ -15,5 +15,5 @@ internal abstract record StationWork
         StationPath Path, Cell BagPos, bool IsSilent, bool AvoidsMold) : StationWork;
 
     public sealed record SendBack(long FromOwnerId, long StationOwnerId,
-        IReadOnlyList<(long SplitId, StackCopy Stack)> Stacks) : StationWork;
+        IReadOnlyList<(long ItemId, StackCopy Stack)> Stacks) : StationWork;
 }

@@ -17,7 +17,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Stacking.Core;
 using UnityEngine;
-using TradeStep = Stacking.Core.OfferStep;
 
 namespace Stacking.Adapters;
 
@@ -165,20 +164,20 @@ internal static class TradeSplit
 
             // The dragged stack's drone cell, or null when it is not offered; TakesBackFirst
             // weighs that against the planned units and the dragged count.
-            Cell? offeredAsked = TradeOffers.OfferedAt(trade.GiveJson, request.ItemId);
-            bool draggedIsOffered = TradeOffers.TakesBackFirst(offeredAsked.HasValue, plan.Units, draggedCount);
+            Cell? draggedOfferedAt = TradeOffers.OfferedAt(trade.GiveJson, request.ItemId);
+            bool takesBackFirst = TradeOffers.TakesBackFirst(draggedOfferedAt.HasValue, plan.Units, draggedCount);
             // The target stack's drone cell, looked up before the join so it can be recounted at
             // that cell afterwards.
-            Cell? landingAsked = TradeOffers.OfferedAt(trade.GiveJson, plan.StackId);
+            Cell? targetOfferedAt = TradeOffers.OfferedAt(trade.GiveJson, plan.StackId);
 
             // The dragged stack is recounted only when its offer stays in place; when it is taken
             // back first, draggedAt is null and only the target is recounted.
             request = request with
             {
-                OnLanded = RecountBoth(plan.StackId, landingAsked, request.ItemId, draggedIsOffered ? null : offeredAsked),
+                OnLanded = RecountBoth(plan.StackId, targetOfferedAt, request.ItemId, takesBackFirst ? null : draggedOfferedAt),
             };
 
-            if (!draggedIsOffered)
+            if (!takesBackFirst)
             {
                 SplitHooks.RunsOriginal(request);
                 return true;
@@ -213,12 +212,12 @@ internal static class TradeSplit
         // The only thing the join waits on is whether the window still offers the dragged stack.
         switch (TradeOffers.Next(wait, now, TradeOffers.IsOffered(trade.GiveJson, wait.StackId)))
         {
-            case TradeStep.Send:
+            case OfferStep.Send:
                 _join = null;
                 SplitHooks.RunsOriginal(request);
                 break;
 
-            case TradeStep.GiveUp:
+            case OfferStep.GiveUp:
                 _join = null;
                 _log("the trade window did not take an offer back, so the stacks dropped onto each other were not joined");
                 break;
@@ -229,7 +228,7 @@ internal static class TradeSplit
                 throw new InvalidOperationException("every join step needs carrying out: " + wait);
 
             // The join stays parked, and the check runs again next frame.
-            case TradeStep.Wait:
+            case OfferStep.Wait:
                 break;
         }
     }
@@ -253,14 +252,14 @@ internal static class TradeSplit
         // moves the offered stack.
         switch (TradeOffers.Next(recount, now, IsInBag(trade, recount.StackId)))
         {
-            case TradeStep.Send:
+            case OfferStep.Send:
                 // The entry is removed before the drag is sent, so a throw while sending does not
                 // leave it at the head to be tried again.
                 Recounts.RemoveAt(0);
                 Recount(recount, now);
                 break;
 
-            case TradeStep.GiveUp:
+            case OfferStep.GiveUp:
                 Recounts.RemoveAt(0);
                 _log("the trade window never showed units split off an offer, so the offer was not counted again");
                 break;
@@ -268,7 +267,7 @@ internal static class TradeSplit
             default:
                 throw new InvalidOperationException("every recount step needs carrying out: " + recount);
 
-            case TradeStep.Wait:
+            case OfferStep.Wait:
                 break;
         }
     }
@@ -285,25 +284,25 @@ internal static class TradeSplit
         switch (TradeOffers.Next(offer, now, IsInBag(trade, offer.StackId),
             TradeOffers.IsOffered(trade.GiveJson, offer.StackId)))
         {
-            case TradeStep.Send:
+            case OfferStep.Send:
                 // The offer stays parked with its send time, so later ticks can end it as Done,
                 // Rejoin or GiveUp once the window answers.
                 _offer = offer with { SentAt = now };
                 Send(offer);
                 break;
 
-            case TradeStep.Done:
+            case OfferStep.Done:
                 _offer = null;
                 break;
 
-            case TradeStep.Rejoin:
+            case OfferStep.Rejoin:
                 _offer = null;
                 // Rejoin gets the current offer list so it can recount the source stack if that
                 // stack is still offered.
                 Rejoin(offer, trade.GiveJson);
                 break;
 
-            case TradeStep.GiveUp:
+            case OfferStep.GiveUp:
                 _offer = null;
                 _log("the trade window never showed a split-off stack, so it stays in the bag unoffered");
                 break;
@@ -311,7 +310,7 @@ internal static class TradeSplit
             default:
                 throw new InvalidOperationException("every offer step needs carrying out: " + offer);
 
-            case TradeStep.Wait:
+            case OfferStep.Wait:
                 break;
         }
     }
@@ -425,7 +424,7 @@ internal static class TradeSplit
 
         // The recount just sent for this stack, but only within a second of
         // sending it; the mark is used up either way.
-        if (_recountSent is (long stackId2, float sent) && stackId2 == stackId)
+        if (_recountSent is (long recountedId, float sent) && recountedId == stackId)
         {
             // The mark is cleared on the first matching move: a recount sent at 5.0 makes a drag
             // at 5.3 pass as its own, while a drag at 6.5 returns false and goes through the split
@@ -516,10 +515,10 @@ internal static class TradeSplit
         }
 
         // items cannot be null here, because stack was found through it.
-        SplitRequest? extend = TopUp(items!, stack, state.GiveJson);
-        if (extend is not null)
+        SplitRequest? topUp = TopUp(items!, stack, state.GiveJson);
+        if (topUp is not null)
         {
-            return extend;
+            return topUp;
         }
 
         // A single-unit stack has nothing to split off, so the click is left to the game.
@@ -537,11 +536,11 @@ internal static class TradeSplit
     {
         // Unit is used for a stack of more than one unit, and One for a stack of exactly one.
         SplitKind kind = stack.ItemCount > 1 ? SplitKind.Unit : SplitKind.One;
-        foreach (OfferedStack on in TradeOffers.Offered(offeredJson))
+        foreach (OfferedStack offered in TradeOffers.Offered(offeredJson))
         {
             // Skips offered stacks that no longer exist, sit in another bag, or hold a different
             // item.
-            if (items.GetItemData(on.Id) is not { } pool || pool.OwnerId != stack.OwnerId ||
+            if (items.GetItemData(offered.Id) is not { } pool || pool.OwnerId != stack.OwnerId ||
                 pool.ItemConfigId != stack.ItemConfigId)
             {
                 continue;
@@ -551,11 +550,11 @@ internal static class TradeSplit
             // The request is aimed at the pool's own cell, and the pool is recounted at its drone
             // cell once the unit has landed.
             SplitRequest candidate = new(
-                ((BaseEntity)stack).InstanceId, stack.OwnerId, stack.OwnerId, kind,
-                poolAt, poolAt, false, RecountThen(on.Id, on.At));
+                stack.InstanceId, stack.OwnerId, stack.OwnerId, kind,
+                poolAt, poolAt, false, RecountThen(offered.Id, offered.At));
             // A candidate is taken only when the planner would join it into exactly this pool;
             // otherwise the next offered stack is tried, and null comes back when none fits.
-            if (SplitHooks.PlanNow(candidate) is SplitPlan.JoinStack join && join.StackId == on.Id)
+            if (SplitHooks.PlanNow(candidate) is SplitPlan.JoinStack join && join.StackId == offered.Id)
             {
                 return candidate;
             }
@@ -569,7 +568,7 @@ internal static class TradeSplit
     /// original where it was.
     /// </summary>
     private static SplitRequest Beside(ItemData stack, long bag, SplitKind kind, Action<long>? onLanded) =>
-        new(((BaseEntity)stack).InstanceId, stack.OwnerId, bag, kind,
+        new(stack.InstanceId, stack.OwnerId, bag, kind,
             new Cell(stack.BagPos.x, stack.BagPos.y), null, true, onLanded);
 
     /// <summary>
@@ -580,7 +579,7 @@ internal static class TradeSplit
         ItemData stack, long bag, SplitKind kind, Cell droppedAt, Action<long>? onLanded) =>
         ItemManager.IsMaterialRackOwner(bag)
             ? Beside(stack, bag, kind, onLanded)
-            : new SplitRequest(((BaseEntity)stack).InstanceId, stack.OwnerId, bag, kind, droppedAt, null,
+            : new SplitRequest(stack.InstanceId, stack.OwnerId, bag, kind, droppedAt, null,
                 false, onLanded);
 
     /// <summary>
@@ -719,17 +718,17 @@ internal static class TradeSplit
 
         // Both target cells are the source's bag cell, so the split part is joined back into the
         // source's position.
-        Cell bag = new(source.BagPos.x, source.BagPos.y);
+        Cell sourceCell = new(source.BagPos.x, source.BagPos.y);
 
         Cell? recountAt = TradeOffers.OfferedAt(offeredJson, offer.SourceId);
         Action<long>? recount = RecountThen(offer.SourceId, recountAt);
         SplitHooks.RunsOriginal(new SplitRequest(
-            ((BaseEntity)split).InstanceId, split.OwnerId, source.OwnerId, SplitKind.Join,
-            bag, bag, false,
+            split.InstanceId, split.OwnerId, source.OwnerId, SplitKind.Join,
+            sourceCell, sourceCell, false,
             recount));
     }
 
-    // ---------------------------------------------------------------- LINK
+    // -------------------------------------------------------------- window
 
     /// <summary>
     /// The trade window's state, only while the window is active.

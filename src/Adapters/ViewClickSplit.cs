@@ -79,7 +79,7 @@ internal static class ViewClickSplit
 
             // At its own cell, in its own bag.
             Cell at = new(stack.BagPos.x, stack.BagPos.y);
-            SplitRequest request = new(((BaseEntity)stack).InstanceId, stack.OwnerId, stack.OwnerId, kind,
+            SplitRequest request = new(stack.InstanceId, stack.OwnerId, stack.OwnerId, kind,
                 at, null, true, null);
 
             // The result goes straight back to Harmony: false skips the view's click.
