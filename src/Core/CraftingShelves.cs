@@ -154,8 +154,8 @@ public sealed class CraftingShelves
         var anyCut = false;
         for (var i = 0; i < needs.Count; i++)
         {
-            var (need, count) = needs[i];
-            if (!_kinds.TryGetValue(need, out var kind))
+            var (configId, count) = needs[i];
+            if (!_kinds.TryGetValue(configId, out var kind))
             {
                 // A need of zero or less for an unseen kind is skipped.
                 if (count > 0) return false;

@@ -54,8 +54,8 @@ public static class StackIdentity
         // A tracker that never drains has no clock to compare, so the uses are
         // the whole question.
         return neverSpoils
-            ? incoming is not { } make || HaveSameUses(make, stack)
-            : incoming is { } here && nowHours is { } now && CanShareStack(here, stack, now);
+            ? incoming is not { } incomingValue || HaveSameUses(incomingValue, stack)
+            : incoming is { } incomingFreshness && nowHours is { } now && CanShareStack(incomingFreshness, stack, now);
     }
 
     private static bool HaveSameUses(Freshness a, Freshness b)

@@ -49,8 +49,8 @@ public static class ItemClicks
         // null.
         return id.ValueKind == System.Text.Json.JsonValueKind.String
                && long.TryParse(id.GetString(), System.Globalization.NumberStyles.None,
-                System.Globalization.CultureInfo.InvariantCulture, out var text)
-            ? Positive(text)
+                System.Globalization.CultureInfo.InvariantCulture, out var parsed)
+            ? Positive(parsed)
             : null;
     }
 

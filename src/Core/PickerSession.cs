@@ -18,13 +18,13 @@ public abstract record PickerStep
     public sealed record Wait : PickerStep;
 
     /// <summary>
-    /// It is open and asking nothing. Find out who asked, and ask it to stand back.
+    /// Ask the page whether the picker is still on screen.
     /// </summary>
     /// <param name="Token">The token of the question that opened it.</param>
     public sealed record Check(int Token) : PickerStep;
 
     /// <summary>
-    /// It is gone. Say whatever nothing is now being asked, or the inventory will not be let back.
+    /// The session has closed without an answer; release the keyboard and hooks.
     /// </summary>
     /// <param name="Reason">Why it was given up on. Only the log reads it.</param>
     public sealed record GaveUp(PickerGiveUp Reason) : PickerStep;
@@ -33,23 +33,19 @@ public abstract record PickerStep
 /// <summary>Why a picker is given up on.</summary>
 public enum PickerGiveUp
 {
-    /// <summary>It went away without anyone saying so.</summary>
+    /// <summary>It stayed open longer than GiveUpSeconds.</summary>
     LeftOpen,
-    /// <summary>It never answered at all.</summary>
+    /// <summary>It never reported itself shown.</summary>
     NeverAppeared,
-    /// <summary>Ignoring the player had stopped. It has had too long to say so.</summary>
+    /// <summary>It stopped answering the checks while shown.</summary>
     StoppedAnswering,
 }
 
 /// <summary>
-/// The one picker that may be open at once — the loadout menu, which is how every mod parks its item.
+/// The one amount picker that may be open at once.
 /// </summary>
-/// <typeparam name="TRequest">What is asking. Only what is asking cares what it is.</typeparam>
-/// <remarks>
-/// <para><b>Why it is sought rather than told: </b>this game has nine mechanisms that move an item with nobody watching, and the removing hooks see only some of them. A windowless hook learns of the move afterwards; a hook on a call that has already finished learns nothing at all. Served every time it was asked, the picker's background was a frozen copy of the loadout — wrong about what the player just did, right about the rest — and the player ran the picker until it was right.</para>
-/// <para><b>Why it moves no one's stack: </b>Remove has the target hand it two halves and Split has it hand the same stack back once, joined but not cut. Moving an item while a hook was holding one is what put it in both halves at once.</para>
-/// <para>Time is a parameter because nothing here reads a clock. The screen is asked only what is on it — Began only says that something showed.</para>
-/// </remarks>
+/// <typeparam name="TRequest">The request the picker was opened for; the session only holds it.</typeparam>
+/// <remarks>Time is a parameter because nothing here reads a clock.</remarks>
 public sealed class PickerSession<TRequest>
     where TRequest : class
 {
@@ -67,16 +63,13 @@ public sealed class PickerSession<TRequest>
     /// <summary>How long the picker gets to say where it is on screen.</summary>
     public const float ReplySeconds = 1;
 
-    /// <summary>What it gets once that has passed, to catch one moment late rather than one moment soon.</summary>
+    /// <summary>The ticks that must also have run before a reply is given up on.</summary>
     public const int ReplyFrames = 3;
 
-    /// <summary>Once it is put back, it can still be asked whether nothing is being asked of it.</summary>
+    /// <summary>How often a shown picker is checked.</summary>
     public const float CheckEverySeconds = 1;
 
-    /// <summary>
-    /// It can fail to go away if it was never on screen — it does not appear on the first frame it parks —
-    /// and that fight is never told of, because Began says that something showed, not what.
-    /// </summary>
+    /// <summary>How long a picker may stay open, whatever it answers, before it is given up on.</summary>
     public const float GiveUpSeconds = 120;
 
     /// <summary>Whether a picker is open.</summary>
@@ -103,29 +96,22 @@ public sealed class PickerSession<TRequest>
         {
             // First report for the current token returns true exactly once, and the first Check
             // falls due ReplySeconds later.
-            case State.Opening o when o.Question.Token == token:
-                _state = new State.Showing(o.Question, now + ReplySeconds);
+            case State.Opening opening when opening.Question.Token == token:
+                _state = new State.Showing(opening.Question, now + ReplySeconds);
                 return true;
-            //A few frames later the engine can still fire its own motion for removing the picked item — a hook
-            //on that can mark players onto a request for it — so it is put back once, and still not trusted.
-            case State.Showing h when h.Question.Token == token:
+            case State.Showing showing when showing.Question.Token == token:
                 // A repeat report answers any pending Check: clearing Due stops the
                 // StoppedAnswering countdown, and the next Check moves another ReplySeconds out.
-                _state = h with { NextCheckAt = now + ReplySeconds, Due = null };
+                _state = showing with { NextCheckAt = now + ReplySeconds, Due = null };
                 return false;
             default: return false;
         }
     }
 
-    /// <summary>It went away without putting itself back. It said nothing, so it is put back.</summary>
+    /// <summary>The page reported the picker gone without an answer.</summary>
     public bool Gone(int token) => CloseIfAsking(token);
 
-    /// <summary>
-    /// A scene was loaded while it was open, which is how it always closes — by taking the scene with it, where no
-    /// animation finishes and nothing hides. Showing said it was there, and Frozen holds the run until it reports
-    /// gone, so it is closed here too. Whatever it was asking went with the scene, and putting an item away is a
-    /// no-op once there is no run to put it in.
-    /// </summary>
+    /// <summary>The web UI reloaded while the picker was shown, and took it with it.</summary>
     /// <returns>Whether one was open.</returns>
     public bool Reloaded()
     {
@@ -136,10 +122,7 @@ public sealed class PickerSession<TRequest>
         return true;
     }
 
-    /// <summary>
-    /// Its question, handed back the moment it is answered. Not the card it was handed — that is given a second
-    /// later, when something asks where the player is, and by then this has gone.
-    /// </summary>
+    /// <summary>The open picker's request, handed back and closed when it is answered.</summary>
     /// <remarks>The token is what tells an answering screen apart from whichever one has fired since.</remarks>
     public TRequest? Answered(int token)
     {
@@ -150,16 +133,10 @@ public sealed class PickerSession<TRequest>
         return question.Request;
     }
 
-    /// <summary>It is being taken down too, not sitting open behind anything that was asked of it.</summary>
+    /// <summary>The player cancelled the picker in the page.</summary>
     public bool Cancelled(int token) => CloseIfAsking(token);
 
-    /// <summary>
-    /// A run that ended with it on screen.
-    /// </summary>
-    /// <remarks>
-    /// A game over does not say it is gone. What was asked of it is given up on, with nothing to put back, because
-    /// a run that is ending has no inventory that matters.
-    /// </remarks>
+    /// <summary>Closes whatever picker is open.</summary>
     /// <returns>Whether one was open.</returns>
     public bool Close()
     {
@@ -184,35 +161,29 @@ public sealed class PickerSession<TRequest>
 
         switch (_state)
         {
-            //Began has been heard, so Gone cannot be relied on — this is what covers a reload sealing a menu whose
-            //card still came and went last time, which would otherwise leave it open forever.
-            //Waiting for the same frame is what missed it: it can be half a second after opening before it is on
-            //screen, and opening this way never raises a menu. Its answer is held back until it has had the chance.
-            case State.Opening o:
+            case State.Opening opening:
                 // Each Tick while Opening counts one frame; on give-up, GiveUp closes the session,
                 // so the counted reply is not stored.
-                if (!IsStillDue(o.Due, now, out var waited)) return GiveUp(PickerGiveUp.NeverAppeared);
-                _state = o with { Due = waited };
+                if (!IsStillDue(opening.Due, now, out var waited)) return GiveUp(PickerGiveUp.NeverAppeared);
+                _state = opening with { Due = waited };
                 return Waiting;
-            //What a menu answers has to be heard once the engine is called about it, not the frame it is drawn,
-            //and what is wanted on that following frame is named by moving what is on screen wherever it is wanted.
-            case State.Showing { Due: { } due } h:
-                if (!IsStillDue(due, now, out var hw)) return GiveUp(PickerGiveUp.StoppedAnswering);
-                _state = h with { Due = hw };
+            case State.Showing { Due: { } due } showing:
+                if (!IsStillDue(due, now, out var checkWaited)) return GiveUp(PickerGiveUp.StoppedAnswering);
+                _state = showing with { Due = checkWaited };
                 return Waiting;
             // Reached only when no Check is pending; NextCheckAt is not moved here, so only a
             // later Shown schedules the following Check.
-            case State.Showing { NextCheckAt: var checkAt } h when now >= checkAt:
+            case State.Showing { NextCheckAt: var checkAt } showing when now >= checkAt:
                 // Starts a fresh reply clock: if no Shown arrives before both ReplySeconds and
                 // ReplyFrames ticks run out, the branch above gives up with StoppedAnswering.
-                _state = h with { Due = new Reply(now, 0) };
+                _state = showing with { Due = new Reply(now, 0) };
                 return new PickerStep.Check(question.Token);
             default:
                 return Waiting;
         }
     }
 
-    /// <remarks>A token need not be one this picker issued, which is when besting is reported by another picker.</remarks>
+    /// <remarks>A token from an earlier picker closes nothing.</remarks>
     private bool CloseIfAsking(int token)
     {
         // With nothing open the left side is null, which never equals an int, so this returns
@@ -237,8 +208,8 @@ public sealed class PickerSession<TRequest>
     /// </summary>
     private Question? OpenQuestion() => _state switch
     {
-        State.Opening o => o.Question,
-        State.Showing h => h.Question,
+        State.Opening opening => opening.Question,
+        State.Showing showing => showing.Question,
         _ => null,
     };
 
@@ -247,10 +218,7 @@ public sealed class PickerSession<TRequest>
     /// </summary>
     private static readonly PickerStep Waiting = new PickerStep.Wait();
 
-    /// <remarks>
-    /// What it was asked about, held now rather than read from the player later, because by the time it is given
-    /// away nothing is being asked and there is no inventory to read.
-    /// </remarks>
+    /// <summary>The request a picker was opened for, with its token and when it was asked.</summary>
     private sealed record Question(int Token, TRequest Request, float AskedAt);
 
     /// <summary>
@@ -260,13 +228,8 @@ public sealed class PickerSession<TRequest>
 
     private abstract record State
     {
-        /// <remarks>
-        /// What it was just asked of, and what is still to be asked once it answers, held here rather than passed
-        /// around with the state, because whatever is asked of a menu is still owed when it opens.
-        /// </remarks>
         public sealed record Opening(Question Question, Reply Due) : State;
 
-        /// <remarks>The token is what tells a screen of this being taken down apart from one of another.</remarks>
         public sealed record Showing(Question Question, float NextCheckAt, Reply? Due = null) : State;
 
         public sealed record Closed : State;

@@ -5,13 +5,13 @@
 namespace Stacking.Core;
 
 /// <summary>
-/// What a shred picker is taking out of its stack, so that it can be told no one has taken anything and put back.
+/// What a removal during a shred settle takes: one unit of the shredded stack, or what the game removes.
 /// </summary>
 public enum ShredRemoval
 {
-    /// <summary>One of a stack that will still be there. The settling frame can be paced with: this one.</summary>
+    /// <summary>One unit of the shredded stack, which stays with the rest.</summary>
     OneUnit,
-    /// <summary>Another stack entirely, which is keeping the one being settled put.</summary>
+    /// <summary>The game's own removal of the whole item.</summary>
     Vanilla,
 }
 
@@ -22,12 +22,8 @@ public enum ShredRemoval
 public static class ShredRule
 {
     /// <summary>
-    /// Whether what the picker is about to take is one unit out of a stack, or the settling stack itself going.
+    /// Whether the removal about to run takes one unit out of the shredded stack, or the whole item.
     /// </summary>
-    /// <remarks>
-    /// One such frame is the wanted result: the name shows, the generation matches, no one else was sent anything.
-    /// Only this is paced with, when one has finally landed.
-    /// </remarks>
     public static ShredRemoval Removal(bool isSettlingShred, long removedItemId, long shreddedItemId, int count)
         => isSettlingShred && removedItemId == shreddedItemId && count > 1
             ? ShredRemoval.OneUnit

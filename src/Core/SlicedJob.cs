@@ -8,15 +8,9 @@ using System.Collections.Generic;
 namespace Stacking.Core;
 
 /// <summary>
-/// One schedule, so that a search over everything a dungeon can hold is shared by all its fights.
+/// One long job, such as a sweep of the item table, run a slice a frame so that no single frame pays
+/// for all of it.
 /// </summary>
-/// <remarks>
-/// The loadout the engine keeps caps at twelve, which is nothing to search until a hundred fights each want to
-/// read it every second — and what makes it that is not the cap but the game paying one frame for all of them
-/// at once. <see cref="Advance"/> is given the same slice every caller would have had, and stops being asked
-/// the moment it is spent, so the work costs what one caller would have paid — and a run that survives a
-/// spike settles more, never better.
-/// </remarks>
 public sealed class SlicedJob
 {
     private readonly IEnumerator<bool> _steps;

@@ -40,7 +40,7 @@ public static class StackLimits
         bool canGuardFreshness)
     {
         var limits = new Dictionary<int, int>();
-        var arming = new HashSet<int>();
+        var newlyStackable = new HashSet<int>();
         foreach (var row in gameRows)
         {
             if (KeepsItsLimit(row)) continue;
@@ -48,13 +48,13 @@ public static class StackLimits
             // it: a game limit of 20 with 20 wanted is skipped, and with 50 wanted it goes on.
             if (!wantedByCategory.TryGetValue(row.Category, out var wanted) || wanted <= row.StackLimit) continue;
             // A game limit of 0 or 1 means the item did not stack before, so it is raised only
-            // when canGuardFreshness holds, and it is also recorded in the arming set.
-            var armsSpoilage = row.StackLimit <= 1;
-            if (armsSpoilage && !canGuardFreshness) continue;
+            // when canGuardFreshness holds, and it is also recorded as newly stackable.
+            var isNewlyStackable = row.StackLimit <= 1;
+            if (isNewlyStackable && !canGuardFreshness) continue;
             limits[row.Id] = wanted;
-            if (armsSpoilage) arming.Add(row.Id);
+            if (isNewlyStackable) newlyStackable.Add(row.Id);
         }
-        return new StackPlan(limits, arming);
+        return new StackPlan(limits, newlyStackable);
     }
 
     /// <summary>
@@ -81,14 +81,14 @@ public static class StackLimits
         {
             int low = group.Min(row => row.StackLimit), high = group.Max(row => row.StackLimit);
             int raised = group.Count(row => plan.Limits.ContainsKey(row.Id));
-            int arming = group.Count(row => plan.NewlyStackable.Contains(row.Id));
+            int newlyStackable = group.Count(row => plan.NewlyStackable.Contains(row.Id));
             int kept = group.Count(HasUses);
             // Leaves out rows with uses, so no item is counted in both the kept and cooked
             // columns.
             int cooked = group.Count(row => row.IsCooked && !HasUses(row));
             // Game limits of 10 and 99 print as "10-99"; equal limits print as a single number.
             string limit = low == high ? $"{low}" : $"{low}-{high}";
-            yield return $"{categoryName(group.Key)}: {group.Count()} items, game limit {limit}, {raised} raised ({arming} newly stackable), {kept} kept for having uses, {cooked} kept as cooked dishes";
+            yield return $"{categoryName(group.Key)}: {group.Count()} items, game limit {limit}, {raised} raised ({newlyStackable} newly stackable), {kept} kept for having uses, {cooked} kept as cooked dishes";
         }
     }
 

@@ -184,7 +184,7 @@ public static class StationMoves
         /// Puts a step's work back as far as it can, before reporting. First the stack's count
         /// is put back where it was cut. Any units still missing are then added as a new stack
         /// at the stack's holder. If they cannot be added, they are noted as lost.
-        private StationReport Recover(Placed before, StationOutcome madeOf)
+        private StationReport Recover(Placed before, StationOutcome outcome)
         {
             Placed? now = Find(_itemId);
             // The count is restored only while the item is at its original holder. An item that
@@ -199,12 +199,12 @@ public static class StationMoves
             // gives 0.
             int lost = before.Count - (now?.Count ?? 1);
             if (lost <= 0)
-                return Done(madeOf);
+                return Done(outcome);
             // Looks for a free cell near the stack's old position, or falls back to that position.
             Cell at = this.Ask<Cell?>("finding a free cell",
                 () => _store.FreeCell(before.OwnerId, _itemId, before.At), null) ?? before.At;
             // The units are back, but as a separate stack, so the result is LeftDetached rather
-            // than madeOf.
+            // than outcome.
             if (AddStack(before.OwnerId, at, lost) is not null)
                 return Done(StationOutcome.LeftDetached);
             _notes.Add($"{lost} of {before.Count} units could not be put back in container {before.OwnerId}, and are lost");
@@ -279,18 +279,18 @@ public static class StationMoves
         /// stacks leave it unknown which one is the add's.
         private long? TakeAwayDropped(long ownerId, int units, IReadOnlyDictionary<long, int>? groundBefore)
         {
-            IReadOnlyDictionary<long, int>? afterDrop = this.Ask("reading the ground after adding", _store.CountsOnGround,
+            IReadOnlyDictionary<long, int>? groundAfter = this.Ask("reading the ground after adding", _store.CountsOnGround,
                 fallback: null);
             // Without both ground readings, no dropped stack can be identified. It is treated as
             // nothing dropped, and a note asks for a manual check.
-            if (groundBefore is null || afterDrop is null)
+            if (groundBefore is null || groundAfter is null)
             {
                 _notes.Add($"the add of {units} units to container {ownerId} threw and the ground could not be read, so it is taken as having dropped nothing; check the ground near the player for a stack of {units}");
                 // default here is null.
                 return default;
             }
             // Only stacks that are new since the earlier reading and hold exactly units count.
-            IReadOnlyList<long> dropped = AddedUnits.NewStacksOf(groundBefore, afterDrop, units);
+            IReadOnlyList<long> dropped = AddedUnits.NewStacksOf(groundBefore, groundAfter, units);
             // One match is removed. With several, removing the wrong one could delete unrelated
             // units, so the steps stop.
             return dropped.Count switch
